@@ -1,0 +1,12 @@
+using Microsoft.CSharp;
+
+
+namespace Intermediate_Utility
+{
+    public class DisplayAdapterInformation
+    {
+        public DisplayAdapterInformation()
+        {
+        }
+    }
+}
