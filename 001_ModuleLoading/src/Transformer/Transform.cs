@@ -180,6 +180,19 @@ namespace Transformer
             myTransformer->SetNoExcludeRectScaling(enable);
             GC.KeepAlive(this);
         }
+
+        /// <summary>
+        /// Releases the native transformer and its picture; the pointer is nulled so a second call frees nothing twice.
+        /// </summary>
+        private unsafe void CleanUpUnmanagedResources()
+        {
+            if (myTransformer != null)
+            {
+                TransformBase.Delete(myTransformer);
+                myTransformer = null;
+            }
+        }
+
         [HandleProcessCorruptedStateExceptions]
         protected virtual unsafe void Dispose(
             [MarshalAs(UnmanagedType.U1)] bool disposing)

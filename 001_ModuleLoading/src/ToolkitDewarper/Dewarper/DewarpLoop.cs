@@ -11,7 +11,7 @@ namespace ToolkitDewarper.Dewarper
     [StructLayout(LayoutKind.Sequential, Size = 344)]
     [NativeCppClass]
     [UnsafeValueType]
-    public struct DewarpLoop
+    public partial struct DewarpLoop
     {
         private long data;
     }
