@@ -28,7 +28,7 @@ namespace Telvonex.Logging
         {
             try
             {
-                RegistryKey settings = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Telvonex Communications\" + appKey);
+                using RegistryKey settings = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Telvonex Communications\" + appKey);
 
                 if ( settings != null )
                 {

@@ -22,12 +22,15 @@ namespace Transformer
                 myTransformer = (TransformBase*)DewarpTransformer.Create();
             else
                 myTransformer = (TransformBase*)CustomTransformer.Create();
+            myIsFasett = isFasett;
             myInputBitmap = null;
             myInputBitmapSize = 0;
             myVariant = null;
         }
 
         private unsafe TransformBase* myTransformer;
+
+        private bool myIsFasett;
 
         private unsafe byte* myInputBitmap;
 
@@ -121,9 +124,13 @@ namespace Transformer
             return outputheight;
         }
 
+        /// <summary>
+        /// Only the custom (fasett) transformer has a horizon calibration; the dewarp transformer has none to reset.
+        /// </summary>
         public unsafe void ResetHorizonCalibration()
         {
-            ((CustomTransformer*)myTransformer)->ResetHorizonCalibration();
+            if (myIsFasett)
+                ((CustomTransformer*)myTransformer)->ResetHorizonCalibration();
             GC.KeepAlive(this);
         }
 
