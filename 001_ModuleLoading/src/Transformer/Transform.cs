@@ -111,15 +111,13 @@ namespace Transformer
 
         public unsafe int GetOutputWidth()
         {
-            int outputwidth;
-            outputwidth = myTransformer->GetOutputWidth();
+            int outputwidth = myTransformer->GetOutputWidth();
             GC.KeepAlive(this);
             return outputwidth;
         }
         public unsafe int GetOutputHeight()
         {
-            int outputheight;
-            outputheight = myTransformer->GetOutputHeight();
+            int outputheight = myTransformer->GetOutputHeight();
             GC.KeepAlive(this);
             return outputheight;
         }
@@ -161,19 +159,17 @@ namespace Transformer
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool GetCurrentImage(IntPtr imagedata, int width, int height, int size)
         {
-            bool retval;
             byte* imagebytedata = (byte*)imagedata.ToPointer();
-            retval = myTransformer->GetCurrentImage(imagebytedata, width, height, size);
+            bool retval = myTransformer->GetCurrentImage(imagebytedata, width, height, size);
             GC.KeepAlive(this);
             return retval;
         }
 
         public unsafe double GetOutputFramerate()
         {
-            double oreetput;
-            oreetput = myTransformer->GetOutputFramerate();
+            double outputframerate = myTransformer->GetOutputFramerate();
             GC.KeepAlive(this);
-            return oreetput;
+            return outputframerate;
         }
 
         public unsafe void SetExcludeRect(int left, int top, int right, int bottom)
