@@ -32,7 +32,7 @@ namespace ToolkitDewarper.Dewarper
             {
                 if (!constructed)
                 {
-                    Module1.delete((void*) memory, 344ul);
+                    Module1.delete(memory, 344ul);
                 }
             }
             // Stays null when the allocation returned null.
@@ -56,17 +56,17 @@ namespace ToolkitDewarper.Dewarper
         {
             if (this.myInputBitmap != null)
             {
-                Module1.FreeBuffer((void*) this.myInputBitmap);
+                Module1.FreeBuffer(this.myInputBitmap);
                 this.myInputBitmap = null;
                 this.myInputBitmapSize = 0;
             }
             if (this.myVariant != null)
             {
                 // A negative HRESULT from VariantClear is raised as a COM error.
-                int num = Module1.VariantClear((tagVARIANT*) this.myVariant);
-                if (num < 0)
+                int hresult = Module1.VariantClear((tagVARIANT*) this.myVariant);
+                if (hresult < 0)
                 {
-                    Module1._com_issue_error(num);
+                    Module1._com_issue_error(hresult);
                 }
                 this.myVariant = null;
             }
@@ -74,7 +74,7 @@ namespace ToolkitDewarper.Dewarper
             {
                 // The destructor must run before the 344-byte block is deleted.
                 Module1.DestructDewarpLoop(this.loop);
-                Module1.delete((void*) this.loop, 344ul);
+                Module1.delete(this.loop, 344ul);
                 this.loop = null;
             }
         }
