@@ -15,9 +15,7 @@ namespace ModuleLoading
 
         protected ModuleLoadExceptionHandlerException(SerializationInfo info, StreamingContext context) : base(info, context)
         {
-            string name = "NestedException";
-            Type type = typeof(Exception);
-            NestedException = (Exception)info.GetValue(name, type);
+            NestedException = (Exception)info.GetValue("NestedException", typeof(Exception));
         }
 
         public ModuleLoadExceptionHandlerException(string message, Exception innerException, Exception nestedException) : base(message, innerException)
@@ -92,10 +90,7 @@ namespace ModuleLoading
         public override void GetObjectData(SerializationInfo info, StreamingContext context)
         {
             base.GetObjectData(info, context);
-            string name = "NestedException";
-            Exception value = NestedException;
-            Type type = typeof(Exception);
-            info.AddValue(name, value, type);
+            info.AddValue("NestedException", NestedException, typeof(Exception));
         }
     }
 }
